@@ -1,0 +1,20 @@
+namespace pelvelia.Models;
+
+public enum DatabaseMode
+{
+    ManagedPostgres,
+    SystemPostgres,
+    ExternalPostgres,
+    NoDatabase,
+    // Legacy names that map to NoDatabase.
+    None = NoDatabase,
+    NoDb = NoDatabase,
+    Online = NoDatabase,
+}
+
+public enum MigrationSource
+{
+    SystemPostgres,
+    SqlFile,
+    ServerSnapshot,
+}
