@@ -107,7 +107,7 @@ internal static class BootstrapMaintenance
             .Equals(file.Sha1, StringComparison.OrdinalIgnoreCase);
     }
 
-    private static string GetDownloadBaseUrl()
+    internal static string GetDownloadBaseUrl()
     {
         string? configured = Assembly.GetExecutingAssembly()
             .GetCustomAttributes<AssemblyMetadataAttribute>()

@@ -63,7 +63,7 @@ internal static class BranchChangeService
         response.EnsureSuccessStatusCode();
         var node = await response.Content.ReadFromJsonAsync<JsonObject>();
         // A 200 without "valid": true means the request is still awaiting approval, not rejected.
-        return node?["valid"]?.GetValue<bool>() == true ? BranchChangeCodeResult.Approved : BranchChangeCodeResult.Pending;
+        return node?["valid"]?.GetValue<bool>() == true ? BranchChangeCodeResult.Valid : BranchChangeCodeResult.Pending;
     }
 
     public static int CurrentBranch(Implementation implementation) =>
@@ -106,9 +106,9 @@ internal static class BranchChangeService
     /// <summary>
     /// Read failures and a missing file both give null, as if the key were absent.
     /// </summary>
-    private static string? ReadConfigValue(Implementation implementation, string name)
+    internal static string? ReadConfigValue(Implementation implementation, string name)
     {
-        var configPath = Path.Combine(MellaTecPath, implementation.Name, "config.json");
+        var configPath = ConfigPath(implementation);
         if (!File.Exists(configPath)) return null;
         try
         {
@@ -127,12 +127,25 @@ internal static class BranchChangeService
         return null;
     }
 
+    internal static string ConfigPath(Implementation implementation) =>
+        Path.Combine(MellaTecPath, implementation.Name, "config.json");
+
+    /// <summary>
+    /// Replaces or adds each key through RewriteConfig; unlike it, a missing config.json throws.
+    /// </summary>
+    internal static void WriteConfigValues(Implementation implementation, params (string Key, string Value)[] values)
+    {
+        if (!File.Exists(ConfigPath(implementation)))
+            throw new FileNotFoundException("La implementación no tiene config.json.", ConfigPath(implementation));
+        foreach (var entry in values) RewriteConfig(implementation, key => key == entry.Key, entry);
+    }
+
     private static void RewriteConfig(
         Implementation implementation,
         Func<string, bool> drop,
         (string Key, string Value)? append)
     {
-        var configPath = Path.Combine(MellaTecPath, implementation.Name, "config.json");
+        var configPath = ConfigPath(implementation);
         // A missing config is left missing; nothing is created.
         if (!File.Exists(configPath)) return;
         using var stream = new MemoryStream();

@@ -26,6 +26,8 @@ internal enum PcTokenStatus
     Pending,
     Revoked,
     Unknown,
+    Unauthorized,
+    RateLimited,
     Signature,
     Clock,
     Unsupported,
@@ -35,6 +37,7 @@ internal enum PcTokenStatus
 internal enum BranchChangeCodeResult
 {
     Valid,
+    Pending,
     Invalid,
     TooManyAttempts,
 }

@@ -102,13 +102,13 @@ internal sealed record PcIdentity(string PcId, byte[] PrivateKeyPkcs8, byte[] Pu
         return stream.ToArray();
     }
 
-    private static void CreatePrivateDirectory(string directory)
+    internal static void CreatePrivateDirectory(string directory)
     {
         if (OperatingSystem.IsWindows()) Directory.CreateDirectory(directory);
         else Directory.CreateDirectory(directory, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
     }
 
-    private static void WritePrivateFile(string path, byte[] content)
+    internal static void WritePrivateFile(string path, byte[] content)
     {
         FileStreamOptions options = new()
         {
@@ -321,7 +321,7 @@ internal sealed class PcCredentialService
         PcTokenResult result = await RequestTokenAsync();
         switch (result.Status)
         {
-            case PcTokenStatus.Token:
+            case PcTokenStatus.Issued:
                 // The token is non-null here, because a 200 response with a blank token is
                 // returned as Failed.
                 return result.Token!;
@@ -477,7 +477,7 @@ internal sealed class PcCredentialService
                         : now.AddMinutes(15);
                     _cache.Store(token, expires);
                     _lastFailure = null;
-                    return new PcTokenResult(PcTokenStatus.Token, Token: token, ExpiresAt: expires);
+                    return new PcTokenResult(PcTokenStatus.Issued, Token: token, ExpiresAt: expires);
                 case HttpStatusCode.Unauthorized:
                     string code = GetString(payload, "code") ?? string.Empty;
                     if (code == PendingCode)

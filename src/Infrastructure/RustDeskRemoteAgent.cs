@@ -216,7 +216,7 @@ internal static class RustDeskRemoteAgent
     /// </summary>
     private static TimeSpan WithJitter(TimeSpan value) => TimeSpan.FromMilliseconds(value.TotalMilliseconds * (0.9 + Random.Shared.NextDouble() * 0.2));
 
-    private static string Metadata(string name) => Assembly.GetExecutingAssembly().GetCustomAttributes<AssemblyMetadataAttribute>().FirstOrDefault(attribute => attribute.Key == name)?.Value ?? throw new InvalidOperationException($"Falta la configuración {name}.");
+    internal static string Metadata(string name) => Assembly.GetExecutingAssembly().GetCustomAttributes<AssemblyMetadataAttribute>().FirstOrDefault(attribute => attribute.Key == name)?.Value ?? throw new InvalidOperationException($"Falta la configuración {name}.");
 
     private sealed class RustDeskCommand
     {

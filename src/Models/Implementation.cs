@@ -30,6 +30,14 @@ public partial class Implementation : ObservableObject
     private string _environment = "PROD";
 
     /// <summary>
+    /// Null when no database mode is set. Read as a string, so the legacy names None, NoDb and Online
+    /// load as NoDatabase.
+    /// </summary>
+    [ObservableProperty]
+    [property: JsonConverter(typeof(JsonStringEnumConverter<DatabaseMode>))]
+    private DatabaseMode? _databaseMode;
+
+    /// <summary>
     /// Runtime state only. It is excluded from JSON, so it is never written or read back.
     /// </summary>
     [ObservableProperty]

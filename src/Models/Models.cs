@@ -12,6 +12,12 @@ public enum DatabaseMode
     Online = NoDatabase,
 }
 
+public enum AppType
+{
+    MellatecErp,
+    MellatecErpLegacy,
+}
+
 public enum MigrationSource
 {
     SystemPostgres,

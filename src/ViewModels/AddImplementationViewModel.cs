@@ -52,8 +52,8 @@ public partial class AddImplementationViewModel : ViewModelBase
             // Any value other than "DEV" selects the production hosts.
             string envSuffix = SelectedEnvironment == "DEV" ? "-dev" : "";
             
-            var mellatecUrl = $"https://app{envSuffix}.vendor.example/check-implementation?iname={encodedIname}";
-            var erpUrl = $"https://erp{envSuffix}.vendor.example/check-implementation?iname={encodedIname}";
+            var mellatecUrl = string.Format(SearchBaseUrl("RealTimeSearchBaseUrl", "https://app{0}.vendor.example"), envSuffix) + $"/check-implementation?iname={encodedIname}";
+            var erpUrl = string.Format(SearchBaseUrl("SyncSearchBaseUrl", "https://erp{0}.vendor.example"), envSuffix) + $"/check-implementation?iname={encodedIname}";
 
             var tasks = new[]
             {
@@ -131,6 +131,15 @@ public partial class AddImplementationViewModel : ViewModelBase
             return (null, true);
         }
     }
+
+    /// <summary>
+    /// A search service's address from the assembly metadata; {0} stands for the environment suffix.
+    /// </summary>
+    private static string SearchBaseUrl(string name, string fallback) =>
+        (System.Reflection.Assembly.GetExecutingAssembly()
+            .GetCustomAttributes(typeof(System.Reflection.AssemblyMetadataAttribute), false)
+            .OfType<System.Reflection.AssemblyMetadataAttribute>()
+            .FirstOrDefault(attribute => attribute.Key == name)?.Value ?? fallback).TrimEnd('/');
 
     public void SelectResult(Implementation implementation)
     {

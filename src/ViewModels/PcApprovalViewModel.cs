@@ -147,7 +147,7 @@ public partial class PcApprovalViewModel : ViewModelBase
         try
         {
             var result = await _credentials.EnrollAsync(digits[..4] + "-" + digits[4..]);
-            if (result.Status == PcTransportStatus.Ok)
+            if (result.Status == PcEnrollStatus.Enrolled)
             {
                 if (result.State == "APPROVED")
                 {

@@ -1,31 +1,31 @@
-using System.Diagnostics.CodeAnalysis;
-using Avalonia;
+using System;
 using Avalonia.Controls;
-using Avalonia.Controls.Primitives;
-using Avalonia.Layout;
-using Avalonia.Media;
-using Avalonia.Styling;
-using Avalonia.Markup.Xaml;
+using Avalonia.Input;
 using pelvelia.ViewModels;
 
 namespace pelvelia.Views;
 
 public partial class RemoteSupportDialog : Window
 {
-    /// <summary>
-    /// Filled by InitializeComponent from the XAML element named TokenTextBox; null when the window
-    /// has no name scope.
-    /// </summary>
-    internal TextBox? TokenTextBox;
-
-    [ExcludeFromCodeCoverage]
-    public void InitializeComponent(bool loadXaml = true)
+    public RemoteSupportDialog()
     {
-        if (loadXaml)
+        InitializeComponent();
+    }
+
+    /// <summary>
+    /// Enfoca el campo del token al abrir.
+    /// </summary>
+    protected override void OnOpened(EventArgs e)
+    {
+        base.OnOpened(e);
+        TokenTextBox.Focus(NavigationMethod.Unspecified);
+
+        // El ViewModel pide cerrar la ventana.
+        if (DataContext is RemoteSupportViewModel vm)
         {
-            AvaloniaXamlLoader.Load(this);
+            // Subscribes only if DataContext is already a RemoteSupportViewModel when the window
+            // opens; a view model assigned later never gets this close handler.
+            vm.RequestClose += () => Close();
         }
-        var nameScope = this.FindNameScope();
-        TokenTextBox = nameScope is not null ? (global::Avalonia.Controls.TextBox?)nameScope.Find("TokenTextBox") : null;
     }
 }
