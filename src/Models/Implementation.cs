@@ -41,7 +41,7 @@ public partial class Implementation : ObservableObject
     /// Runtime state only. It is excluded from JSON, so it is never written or read back.
     /// </summary>
     [ObservableProperty]
-    [JsonIgnore]
+    [property: JsonIgnore]
     private bool _isReady;
 
     /// <summary>

@@ -13,12 +13,14 @@ public class StartTests
     {
         var implementation = TestSetup.NewImplementation("Lista");
         implementation.DatabaseMode = DatabaseMode.SystemPostgres;
+        implementation.IsReady = true;
         new MainWindowViewModel().Add(implementation);
 
         var restarted = new MainWindowViewModel();
         var listed = Assert.Single(restarted.Implementations, item => item.Name == implementation.Name);
         Assert.Equal(DatabaseMode.SystemPostgres, listed.DatabaseMode);
         Assert.Equal("Sincronizado", listed.SourceLabel);
+        Assert.False(listed.IsReady);
 
         restarted.Remove(listed);
         Assert.DoesNotContain(new MainWindowViewModel().Implementations, item => item.Name == implementation.Name);

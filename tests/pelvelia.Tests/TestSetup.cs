@@ -33,7 +33,8 @@ internal static class TestSetup
     /// </summary>
     public static Implementation NewImplementation(string prefix, Dictionary<string, string>? config = null)
     {
-        var implementation = new Implementation(prefix + "-" + Guid.NewGuid().ToString("N")[..8], prefix + " S.A.", "Asunción", AppType.MellatecErpLegacy, "PROD");
+        var name = prefix + "-" + Guid.NewGuid().ToString("N")[..8];
+        var implementation = new Implementation(name, name + " S.A.", "Asunción", AppType.MellatecErpLegacy, "PROD");
         if (config is not null)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(BranchChangeService.ConfigPath(implementation))!);
