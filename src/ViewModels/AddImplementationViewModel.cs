@@ -1,5 +1,6 @@
 using System.Collections.ObjectModel;
 using System.Net.Http;
+using System.Reflection;
 using System.Text.Json;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
@@ -136,9 +137,7 @@ public partial class AddImplementationViewModel : ViewModelBase
     /// A search service's address from the assembly metadata; {0} stands for the environment suffix.
     /// </summary>
     private static string SearchBaseUrl(string name, string fallback) =>
-        (System.Reflection.Assembly.GetExecutingAssembly()
-            .GetCustomAttributes(typeof(System.Reflection.AssemblyMetadataAttribute), false)
-            .OfType<System.Reflection.AssemblyMetadataAttribute>()
+        (Assembly.GetExecutingAssembly().GetCustomAttributes<AssemblyMetadataAttribute>()
             .FirstOrDefault(attribute => attribute.Key == name)?.Value ?? fallback).TrimEnd('/');
 
     public void SelectResult(Implementation implementation)
