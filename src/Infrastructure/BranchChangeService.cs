@@ -74,9 +74,9 @@ internal static class BranchChangeService
         var previous = CurrentBranch(implementation);
         // The handoff entry is written only when keeping the database and a real branch (id above
         // 0) exists.
-        var handoff = keepDatabase && previous > 0
-            ? (ReuseFromKey, previous.ToString())
-            : ((string, string)?)null;
+        (string Key, string Value)[] handoff = keepDatabase && previous > 0
+            ? [(ReuseFromKey, previous.ToString())]
+            : [];
         // Removes all branch keys and any earlier handoff in one rewrite, then appends the new
         // handoff, so at most one ReuseFromKey entry remains.
         RewriteConfig(implementation,
@@ -98,7 +98,7 @@ internal static class BranchChangeService
         {
             // Sea cual sea el resultado (reutilización o reinstalación), la
             // marca no debe sobrevivir al arranque.
-            try { RewriteConfig(implementation, key => key == ReuseFromKey, null); }
+            try { RewriteConfig(implementation, key => key == ReuseFromKey); }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException) { }
         }
     }
@@ -131,19 +131,19 @@ internal static class BranchChangeService
         Path.Combine(MellaTecPath, implementation.Name, "config.json");
 
     /// <summary>
-    /// Replaces or adds each key through RewriteConfig; unlike it, a missing config.json throws.
+    /// Replaces or adds the keys in one RewriteConfig; unlike it, a missing config.json throws.
     /// </summary>
     internal static void WriteConfigValues(Implementation implementation, params (string Key, string Value)[] values)
     {
         if (!File.Exists(ConfigPath(implementation)))
             throw new FileNotFoundException("La implementación no tiene config.json.", ConfigPath(implementation));
-        foreach (var entry in values) RewriteConfig(implementation, key => key == entry.Key, entry);
+        RewriteConfig(implementation, key => values.Any(entry => entry.Key == key), values);
     }
 
     private static void RewriteConfig(
         Implementation implementation,
         Func<string, bool> drop,
-        (string Key, string Value)? append)
+        params (string Key, string Value)[] append)
     {
         var configPath = ConfigPath(implementation);
         // A missing config is left missing; nothing is created.
@@ -166,7 +166,7 @@ internal static class BranchChangeService
                     item.WriteTo(writer);
                 }
             }
-            if (append is { } entry)
+            foreach (var entry in append)
             {
                 writer.WriteStartObject(); writer.WriteString("key", entry.Key); writer.WriteString("value", entry.Value); writer.WriteEndObject();
             }
