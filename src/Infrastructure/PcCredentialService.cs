@@ -436,10 +436,10 @@ internal sealed class PcCredentialService
     private async Task<PcTokenResult> RequestTokenCoreAsync()
     {
         DateTimeOffset now = _clock();
-        // The one-minute backoff applies only while the PC is neither enrolled nor unsupported.
+        // The one-minute backoff applies whether or not the PC is enrolled, but not while it is unsupported.
         // For example, after a failure at 10:00:00, a call at 10:00:30 returns Failed without any
         // network request.
-        if (!_enrolled && !_unsupported && _lastFailure is { } failure && now - failure < FailureBackoff)
+        if (!_unsupported && _lastFailure is { } failure && now - failure < FailureBackoff)
             return new PcTokenResult(PcTokenStatus.Failed, Message: "El servidor de descargas no está disponible. Reintente en unos minutos.");
 
         PcIdentity identity = Identity;
