@@ -4,6 +4,7 @@ using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Reflection;
 using System.Security.Cryptography;
+using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Text.RegularExpressions;
 
@@ -66,7 +67,7 @@ internal static class RustDeskRemoteAgent
             {
                 return;
             }
-            catch (Exception exception) when (exception is HttpRequestException or TaskCanceledException or IOException)
+            catch (Exception exception) when (exception is HttpRequestException or TaskCanceledException or IOException or JsonException)
             {
                 // Failure index saturates at the last entry: 0 gives 30 s, 1 gives 1 min, and the
                 // fifth and later failures all wait 15 min.
@@ -100,13 +101,13 @@ internal static class RustDeskRemoteAgent
         // 204 means no pending command; the loop treats it as a normal successful poll.
         if (response.StatusCode == HttpStatusCode.NoContent) return true;
         response.EnsureSuccessStatusCode();
-        var command = await response.Content.ReadFromJsonAsync<RustDeskCommand>(cancellationToken) ?? throw new InvalidOperationException("Socio devolvió una orden vacía.");
+        var command = await response.Content.ReadFromJsonAsync<RustDeskCommand>(cancellationToken) ?? throw new JsonException("Socio devolvió una orden vacía.");
         // A command already executed (its result persisted) is only re-confirmed, never re-run, so
         // a lost confirmation does not apply a password change twice.
         if (state.Results.TryGetValue(command.Id, out var previous)) return await ConfirmAsync(client, state, command.Id, previous, command.Type, cancellationToken);
         var result = await ExecuteAsync(command, state);
         // The result is saved before confirming so a crash or network failure between execution
-        // and confirmation leaves a record that line 96 will find on the next poll.
+        // and confirmation leaves a record that the Results check above will find on the next poll.
         state.Results[command.Id] = result;
         RustDeskDeviceStateStore.Save(state);
         return await ConfirmAsync(client, state, command.Id, result, command.Type, cancellationToken);
