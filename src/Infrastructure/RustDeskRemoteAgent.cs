@@ -117,6 +117,7 @@ internal static class RustDeskRemoteAgent
     {
         // Any unrecognised field in the command or payload rejects it, so a command shape this
         // agent does not understand is never partly applied.
+        if (command.Payload is null) return Failed("INVALID_COMMAND", "El tipo o payload de la orden no es válido.");
         if (string.IsNullOrWhiteSpace(command.Id) || command.UnknownFields?.Count > 0 || command.Payload.UnknownFields?.Count > 0) return Failed("INVALID_COMMAND", "La orden contiene campos no admitidos.");
         if (command.ExpiresAt <= DateTimeOffset.UtcNow) return Failed("COMMAND_EXPIRED", "La orden está vencida.");
         var executable = RustDeskInstaller.InstalledExecutable;
