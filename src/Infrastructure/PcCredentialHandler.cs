@@ -31,11 +31,11 @@ internal sealed class PcCredentialHandler : DelegatingHandler
         // Any 401 or 403 drops the cached token, even when the error code is not a credential
         // error and the response is returned unchanged.
         _credentials.InvalidateToken();
-        if (errorCode is "PC_CREDENTIAL_REQUIRED" or "PC_REVOKED")
+        if (errorCode is PcCredentialService.CredentialRequiredCode or PcCredentialService.RevokedCode)
         {
             // The response is disposed before throwing because the caller never receives it.
             response.Dispose();
-            throw new PcCredentialRequiredException(_credentials, errorCode == "PC_REVOKED");
+            throw new PcCredentialRequiredException(_credentials, errorCode == PcCredentialService.RevokedCode);
         }
         return response;
     }
