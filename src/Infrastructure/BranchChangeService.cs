@@ -39,12 +39,12 @@ internal static class BranchChangeService
     {
         using var client = CreateClient();
         // Sent as rustDeskId; null when no device state is stored.
-        var token = RustDeskDeviceStateStore.Load()?.DeviceId;
+        var deviceId = RustDeskDeviceStateStore.Load()?.DeviceId;
         using var response = await client.PostAsJsonAsync("branch-change/requests", new
         {
             enterprise = implementation.Ienterprisename,
             computerName = Environment.MachineName,
-            rustDeskId = token,
+            rustDeskId = deviceId,
             requesterName,
             description
         });
