@@ -227,12 +227,12 @@ internal static class RustDeskRemoteAgent
         [JsonPropertyName("payload")] public RustDeskPayload Payload { get; set; } = new();
         [JsonPropertyName("createdAt")] public DateTimeOffset CreatedAt { get; set; }
         [JsonPropertyName("expiresAt")] public DateTimeOffset ExpiresAt { get; set; }
-        [JsonExtensionData] public Dictionary<string, System.Text.Json.JsonElement>? UnknownFields { get; set; }
+        [JsonExtensionData] public Dictionary<string, JsonElement>? UnknownFields { get; set; }
     }
 
     private sealed class RustDeskPayload
     {
         [JsonPropertyName("password")] public string? Password { get; set; }
-        [JsonExtensionData] public Dictionary<string, System.Text.Json.JsonElement>? UnknownFields { get; set; }
+        [JsonExtensionData] public Dictionary<string, JsonElement>? UnknownFields { get; set; }
     }
 }
